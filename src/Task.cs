@@ -1,6 +1,7 @@
 namespace PELDEBEX.ServerCluster.Task 
 {
 	using System;
+	using PELDEBEX.ServerCluster.Common;
 	using PELDEBEX.ServerCluster.Database;
 
 	public class Queries
@@ -159,5 +160,21 @@ namespace PELDEBEX.ServerCluster.Task
 
             return (x > 0);
         }
+	}
+
+	/// <summary>A task row; status, priority and type hold the Ids of TaskProperty rows.</summary>
+	public class Task
+	{
+		public Guid Id { get; set; }
+		public Guid Type { get; set; }
+		public Guid Priority { get; set; }
+		public Guid Status { get; set; }
+		public Guid OwnerId { get; set; }
+		public DateTime Timestamp { get; set; }
+		public DateTime EndDate { get; set; }
+		public int PercentComplete { get; set; }
+		public bool IsRemoved { get; set; }
+		/// <summary>Null until ReadyIndex or RemoveTask sets it.</summary>
+		public DBIndexUpdateMethod? IndexUpdate { get; set; }
 	}
 }
