@@ -1,0 +1,12 @@
+CREATE TABLE Task (CVid uniqueidentifier PRIMARY KEY, CVtype uniqueidentifier, CVpriority uniqueidentifier, CVstatus uniqueidentifier, CVownerId uniqueidentifier, CVtimestamp datetime, CVendDate datetime, CVpercentComplete int, CVisRemoved bit, CVindexUpdate nvarchar(20));
+CREATE TABLE TaskAssignee (CVid uniqueidentifier PRIMARY KEY, CVtaskId uniqueidentifier, CVuserId uniqueidentifier, CVisRemoved bit);
+CREATE TABLE TaskAttachment (CVid uniqueidentifier PRIMARY KEY, CVtaskId uniqueidentifier, CVisRemoved bit);
+CREATE TABLE TaskHistory (CVid uniqueidentifier PRIMARY KEY, CVtaskId uniqueidentifier, CVmodifiedOn datetime);
+CREATE TABLE TaskProperty (CVid uniqueidentifier PRIMARY KEY, CVname nvarchar(100), CVpropertyType nvarchar(20));
+CREATE TABLE ItemRelation (CVleftType nvarchar(20), CVleftId uniqueidentifier, CVrightType nvarchar(20), CVrightId uniqueidentifier, CVisRemoved bit);
+CREATE TABLE SharedEntity (CVuserId uniqueidentifier, CVentityType nvarchar(20), CVentityId uniqueidentifier, CVisRemoved bit);
+CREATE TABLE TaskTemplate (CVid uniqueidentifier PRIMARY KEY, CVname nvarchar(100), CVprojectTypeId uniqueidentifier);
+CREATE TABLE TaskReminderTemplate (CVid uniqueidentifier PRIMARY KEY, CVtaskTemplateId uniqueidentifier, CVtype nvarchar(20), CVtimeBeforeStart int, CVisRemoved bit);
+CREATE TABLE TaskAttachmentTemplate (CVid uniqueidentifier PRIMARY KEY, CVtaskTemplateId uniqueidentifier, CVname nvarchar(100), CVisRemoved bit);
+CREATE TABLE TaskAssignToTemplate (CVid uniqueidentifier PRIMARY KEY, CVtaskTemplateId uniqueidentifier, CVuserId uniqueidentifier, CVisRemoved bit);
+CREATE TABLE TaskLinkedToTemplate (CVid uniqueidentifier PRIMARY KEY, CVtaskTemplateId uniqueidentifier, CVentityType nvarchar(20), CVentityId uniqueidentifier, CVisRemoved bit);
