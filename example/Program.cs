@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using PELDEBEX.ServerCluster.Common;
 using PELDEBEX.ServerCluster.Database;
 using PELDEBEX.ServerCluster.Task;
 using Stubs;
@@ -35,6 +37,20 @@ namespace Example
             Console.WriteLine("Tasks per status:");
             foreach (KeyValuePair<string, double> status in TaskOps.GetTaskStatusSummary(access, new Guid[0]))
                 Console.WriteLine("  {0}: {1}", status.Key, status.Value);
+
+            TaskTemplateLong saved = TaskTemplateOps.Save(access, new TaskTemplateLong
+            {
+                TaskTemplate = new TaskTemplate { Name = "Follow-up call" },
+                PopupReminder = new TaskReminderTemplate { Type = ReminderTemplateType.Popup, TimeBeforeStart = 15 },
+                Attachments = new List<TaskAttachmentTemplate> { new TaskAttachmentTemplate { Name = "agenda.pdf" } },
+                AssignedTo = new List<Guid> { user },
+                LinkedTo = new List<EntityBase> { new EntityBase { Id = Guid.NewGuid(), EntityType = EntityType.Contact } }
+            });
+            TaskTemplateLong template = TaskTemplateOps.Load(access, saved.TaskTemplate.Id);
+            Console.WriteLine("Template \"{0}\": popup {1} min before, e-mail reminder {2}, attachments {3}, assigned to {4}, linked to {5}",
+                template.TaskTemplate.Name, template.PopupReminder.TimeBeforeStart, template.EmailReminder == null ? "none" : "set",
+                string.Join(", ", template.Attachments.Select(a => a.Name)), string.Join(", ", template.AssignedTo),
+                string.Join(", ", template.LinkedTo.Select(e => e.EntityType + " " + e.Id)));
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace PELDEBEX.ServerCluster.Database
 {
@@ -50,6 +51,12 @@ namespace PELDEBEX.ServerCluster.Database
         {
             IDbCommand command = connection.CreateCommand();
             command.CommandText = sql;
+            // A text "Name.Member" is the name of the constant Queries.Name.Member, whose SQL runs.
+            if (Regex.IsMatch(sql, @"^\w+\.\w+$"))
+            {
+                string[] names = sql.Split('.');
+                command.CommandText = (string)typeof(PELDEBEX.ServerCluster.Task.Queries).GetNestedType(names[0]).GetField(names[1]).GetValue(null);
+            }
             command.CommandTimeout = timeout;
             foreach (KeyValuePair<string, object> pair in p ?? new Parameters())
             {

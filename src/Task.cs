@@ -142,6 +142,20 @@ namespace PELDEBEX.ServerCluster.Task
                   FROM Task T
                   LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId
                   WHERE (T.CVStatus = @propertyId) AND(T.CVIsRemoved IS NULL OR T.CVIsRemoved = 0) AND {0}";
+
+			public const string LoadAllTaskTemplate = "SELECT CVid, CVname FROM TaskTemplate";
+			public const string LoadAllTaskTemplateId = "SELECT CVid FROM TaskTemplate";
+			public const string LoadAllTaskTemplateByProjectTypeId = "SELECT CVid FROM TaskTemplate WHERE CVprojectTypeId = @ProjectTypeId";
+			public const string LoadTaskReminderTemplateByParameters = "SELECT * FROM TaskReminderTemplate WHERE CVtaskTemplateId = @TaskTemplateId AND CVtype = @Type AND CVisRemoved=0";
+			public const string LoadAllTaskAttachmentTemplate = "SELECT * FROM TaskAttachmentTemplate WHERE CVtaskTemplateId = @TaskTemplateId AND CVisRemoved=0";
+			/// <summary>
+			/// CVuserId comes first because the rows are read both as user ids (the first column) and
+			/// as TaskAssignToTemplate rows.
+			/// </summary>
+			public const string LoadAllTaskAssignToTemplate = "SELECT CVuserId, * FROM TaskAssignToTemplate WHERE CVtaskTemplateId = @TaskTemplateId AND CVisRemoved=0";
+			/// <summary>The linked entities as EntityBase rows: the entity's id as CVid, and its type.</summary>
+			public const string LoadAllTaskLinkedToTemplate = "SELECT CVentityId AS CVid, CVentityType FROM TaskLinkedToTemplate WHERE CVtaskTemplateId = @TaskTemplateId AND CVisRemoved=0";
+			public const string LoadAllTaskLinkedToTemplate2 = "SELECT * FROM TaskLinkedToTemplate WHERE CVtaskTemplateId = @TaskTemplateId AND CVisRemoved=0";
 		}
 	}
 
