@@ -30,7 +30,7 @@ namespace PELDEBEX.ServerCluster.Task
 			/// </summary>
 			public const string ReadAllFiltered = @"SELECT DISTINCT T.*
                   FROM Task T
-                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId
+                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId AND TA.CVisRemoved = 0
                   WHERE T.CVIsRemoved = 0 AND {0} AND {1} AND {2} AND {3} AND (T.CVtimestamp > @modified)
                 ";
 			public const string ReadAllFilteredShared = @"  SELECT distinct CVrightId
@@ -64,7 +64,7 @@ namespace PELDEBEX.ServerCluster.Task
 				    ) 
                     and T.CVid not in 
 					(
-					    select CVtaskId from TaskAssignee where TaskAssignee.CVuserId = @userId
+					    select CVtaskId from TaskAssignee where TaskAssignee.CVuserId = @userId and TaskAssignee.CVisRemoved = 0
 					)
 
                     DROP TABLE #TaskItem 
@@ -78,7 +78,7 @@ namespace PELDEBEX.ServerCluster.Task
 			/// </summary>
 			public const string ReadAllFilteredTopNumberByDueDate = @"SELECT DISTINCT T.*
                   FROM Task T
-                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId
+                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId AND TA.CVisRemoved = 0
                   WHERE (T.CVPercentComplete < 100) AND (T.CVIsRemoved = 0) AND {0} AND {1} AND {2} AND {3}
                   ORDER BY T.CVEndDate";
 
@@ -88,7 +88,7 @@ namespace PELDEBEX.ServerCluster.Task
 			/// </summary>
 			public const string ReadAllFilteredQuery = @"SELECT DISTINCT T.*
                   FROM Task T
-                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId
+                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId AND TA.CVisRemoved = 0
                   WHERE (T.CVIsRemoved = 0) AND {0} AND {1} AND {2} AND {3} AND T.CVid IN 
                        (SELECT		T.CVid
                         FROM		Task T, itemRelation A, itemRelation B
@@ -101,7 +101,7 @@ namespace PELDEBEX.ServerCluster.Task
 
 			public const string ReadAllFilteredQuery2 = @"SELECT DISTINCT T.*
                   FROM Task T
-                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId
+                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId AND TA.CVisRemoved = 0
                   WHERE (T.CVIsRemoved = 0) AND {0} AND {1} AND {2} AND {3} AND T.CVid IN 
                        (SELECT		T.CVid
                         FROM		Task T, itemRelation A
@@ -135,12 +135,12 @@ namespace PELDEBEX.ServerCluster.Task
                     )";
 
             /// <summary>
-            /// A task with several assignees is counted once per joined row, so the count is of
-            /// rows rather than distinct tasks.
+            /// A task with several assignees is counted once, and removed assignee rows are not
+            /// joined.
             /// </summary>
-            public const string GetTaskStatusCount = @"SELECT COUNT(*)
+            public const string GetTaskStatusCount = @"SELECT COUNT(DISTINCT T.CVid)
                   FROM Task T
-                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId
+                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId AND TA.CVisRemoved = 0
                   WHERE (T.CVStatus = @propertyId) AND(T.CVIsRemoved IS NULL OR T.CVIsRemoved = 0) AND {0}";
 
 			public const string LoadAllTaskTemplate = "SELECT CVid, CVname FROM TaskTemplate";

@@ -106,7 +106,7 @@ namespace PELDEBEX.ServerCluster.Task
             // assignees still appear, with null TA columns.
             string q = string.Format(@"SELECT DISTINCT T.*
                   FROM Task T
-                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId
+                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId AND TA.CVisRemoved = 0
                   WHERE (T.CVPercentComplete < 100) AND (T.CVIsRemoved = 0) AND {0} AND {1} AND {2} AND {3}
                   ORDER BY T.CVEndDate", typeFilter, priorityFilter, statusFilter, userFilter);
 
@@ -135,7 +135,7 @@ namespace PELDEBEX.ServerCluster.Task
 
             string q = string.Format(@"SELECT DISTINCT T.*
                   FROM Task T
-                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId
+                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId AND TA.CVisRemoved = 0
                   WHERE T.CVIsRemoved = 0 AND {0} AND {1} AND {2} AND {3} AND (T.CVtimestamp > @modified)
                 ", typeFilter, priorityFilter, statusFilter, userFilter);
 
@@ -166,7 +166,7 @@ namespace PELDEBEX.ServerCluster.Task
 
             string q = string.Format(@"SELECT DISTINCT T.*
                   FROM Task T
-                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId
+                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId AND TA.CVisRemoved = 0
                   WHERE T.CVIsRemoved = 0 AND {0} AND {1} AND {2} AND {3} AND (T.CVtimestamp > @modified)
                 ", typeFilter, priorityFilter, statusFilter, userFilter);
 
@@ -257,7 +257,7 @@ namespace PELDEBEX.ServerCluster.Task
 				    ) 
                     and T.CVid not in 
 					(
-					    select CVtaskId from TaskAssignee where TaskAssignee.CVuserId = @userId
+					    select CVtaskId from TaskAssignee where TaskAssignee.CVuserId = @userId and TaskAssignee.CVisRemoved = 0
 					)
 
                     DROP TABLE #TaskItem 
@@ -290,7 +290,7 @@ namespace PELDEBEX.ServerCluster.Task
             
             string q = string.Format(@"SELECT DISTINCT T.*
                   FROM Task T
-                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId
+                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId AND TA.CVisRemoved = 0
                   WHERE (T.CVIsRemoved = 0) AND {0} AND {1} AND {2} AND {3} AND T.CVid IN 
                        (SELECT		T.CVid
                         FROM		Task T, itemRelation A
@@ -305,7 +305,7 @@ namespace PELDEBEX.ServerCluster.Task
             {
                 q = string.Format(@"SELECT DISTINCT T.*
                   FROM Task T
-                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId
+                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId AND TA.CVisRemoved = 0
                   WHERE (T.CVIsRemoved = 0) AND {0} AND {1} AND {2} AND {3} AND T.CVid IN 
                        (SELECT		T.CVid
                         FROM		Task T, itemRelation A, itemRelation B
@@ -389,9 +389,9 @@ namespace PELDEBEX.ServerCluster.Task
             if (userIds.Any())
                 userFilter = string.Format("(TA.CVuserId IN ({0}) OR T.CVownerId IN ({0}))",string.Join(", ", userIds.Select(x=> string.Format("'{0}'",x)).ToArray()));
 
-            string query = string.Format(@"SELECT COUNT(*)
+            string query = string.Format(@"SELECT COUNT(DISTINCT T.CVid)
                   FROM Task T
-                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId
+                  LEFT OUTER JOIN TaskAssignee TA ON T.CVid = TA.CVTaskId AND TA.CVisRemoved = 0
                   WHERE (T.CVStatus = @propertyId) AND(T.CVIsRemoved IS NULL OR T.CVIsRemoved = 0) AND {0}", userFilter);
 
             Dictionary<string, double> summaryList = new Dictionary<string, double>();
@@ -401,8 +401,8 @@ namespace PELDEBEX.ServerCluster.Task
             {
                 Parameters p = new Parameters();
                 p.Add("@propertyId", prop.Id);
-                // The count runs over joined rows, so a task is counted once per assignee row. A
-                // task with no assignees counts once.
+                // Each task counts once, however many assignee rows it has, and a task with no
+                // assignees counts once too.
                 int count = EntityDao.Load<int>(access, query, p);
                 // Results are keyed by status name. Two status properties with the same name have
                 // their counts added together.

@@ -108,18 +108,22 @@ namespace Security.Tests
             Guid sharedByContact = Add(other);
             Guid sharedByProject = Add(other);
             Guid notShared = Add(other);
+            Guid unassigned = Add(other);
             TaskOps.AssignTaskToUser(access, assigned, me);
+            TaskOps.AssignTaskToUser(access, unassigned, me);
+            TaskOps.ClearTaskAssignees(access, unassigned);
             Relate(access, EntityType.Contact, contact, owned);
             Relate(access, EntityType.Contact, contact, assigned);
             Relate(access, EntityType.Contact, contact, sharedByContact);
             Relate(access, EntityType.Project, project, sharedByProject);
+            Relate(access, EntityType.Project, project, unassigned);
             Relate(access, EntityType.Company, Guid.NewGuid(), notShared);
 
             Assert.Equal(Sorted(assigned), Ids(TaskOps.ReadAllFilteredAssignedToMe(access, None, None, None, me, T0)));
             Assert.Equal(Sorted(owned), Ids(TaskOps.ReadAllFilteredCreatedByMe(access, None, None, None, me, T0)));
             // The temp table of the first run must not stop a second run on the same connection.
             for (int run = 0; run < 2; run++)
-                Assert.Equal(Sorted(sharedByContact, sharedByProject), Ids(TaskOps.ReadAllFilteredSharedToMe(access, None, None, None, me, T0)));
+                Assert.Equal(Sorted(sharedByContact, sharedByProject, unassigned), Ids(TaskOps.ReadAllFilteredSharedToMe(access, None, None, None, me, T0)));
         }
 
         [Fact]
@@ -136,9 +140,12 @@ namespace Security.Tests
             Relate(access, EntityType.Contact, contact.Id, contactOnly);
             Relate(access, EntityType.Contact, contact.Id, newest);
             Relate(access, EntityType.Project, project.Id, projectOnly);
+            TaskOps.AssignTaskToUser(access, contactOnly, other);
+            TaskOps.ClearTaskAssignees(access, contactOnly);
 
             Assert.Equal(Sorted(both, contactOnly, newest), Ids(TaskOps.ReadAllFilteredQuery(access, None, None, None, None, contact, null)));
             Assert.Equal(new[] { both }, Ids(TaskOps.ReadAllFilteredQuery(access, None, None, None, None, contact, project)));
+            Assert.Empty(TaskOps.ReadAllFilteredQuery(access, None, None, None, new[] { other }, contact, null));
             Assert.Equal(new[] { newest, contactOnly }, TaskOps.ReadAllFilteredQuery(access, None, None, None, None, contact, null, 2).Select(t => t.Id).ToArray());
         }
 
@@ -176,10 +183,15 @@ namespace Security.Tests
             Add(me, status: open);
             Add(other, status: reopened);
             Add(other, status: done);
-            TaskOps.AssignTaskToUser(access, Add(other, status: done), me);
+            Guid twoAssignees = Add(other, status: done);
+            TaskOps.AssignTaskToUser(access, twoAssignees, me);
+            TaskOps.AssignTaskToUser(access, twoAssignees, other);
+            Guid unassigned = Add(other, status: open);
+            TaskOps.AssignTaskToUser(access, unassigned, me);
+            TaskOps.ClearTaskAssignees(access, unassigned);
 
             IDictionary<string, double> everyone = TaskOps.GetTaskStatusSummary(access, new Guid[0]);
-            Assert.Equal(new Dictionary<string, double> { { "Open", 2 }, { "Done", 2 } }, everyone);
+            Assert.Equal(new Dictionary<string, double> { { "Open", 3 }, { "Done", 2 } }, everyone);
             IDictionary<string, double> mine = TaskOps.GetTaskStatusSummary(access, new[] { me });
             Assert.Equal(new Dictionary<string, double> { { "Open", 1 }, { "Done", 1 } }, mine);
         }
@@ -212,6 +224,8 @@ namespace Security.Tests
             Guid opened = EntityDao<Task>.Insert(access, new Task { Status = open, OwnerId = other, Timestamp = T0 });
             Guid owned = Add(me);
             TaskOps.AssignTaskToUser(access, typed, me);
+            TaskOps.AssignTaskToUser(access, prioritised, me);
+            TaskOps.ClearTaskAssignees(access, prioritised);
             DateTime from = T0.AddHours(-1);
 
             Assert.Equal(Sorted(typed, prioritised, opened, owned), Ids(TaskOps.ReadAllFiltered(access, None, None, None, None, from)));
