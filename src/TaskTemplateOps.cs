@@ -29,41 +29,40 @@ namespace PELDEBEX.ServerCluster.Task
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static IList<EntityBase> GetLinkedTo(Access a, Guid e)
+        private static IList<EntityBase> GetLinkedTo(Access access, Guid taskTemplateId)
         {
-            Parameters l = new Parameters();
-            l.Add("@TaskTemplateId", e);
-            return EntityDao.LoadAll<EntityBase>(a, "Task.LoadAllTaskLinkedToTemplate", l, 120);
+            Parameters p = new Parameters();
+            p.Add("@TaskTemplateId", taskTemplateId);
+            return EntityDao.LoadAll<EntityBase>(access, "Task.LoadAllTaskLinkedToTemplate", p, 120);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static IList<Guid> GetAssignToTemplate(Access a, Guid e)
+        private static IList<Guid> GetAssignToTemplate(Access access, Guid taskTemplateId)
         {
-            Parameters l = new Parameters();
-            l.Add("@TaskTemplateId", e);
-            return EntityDao.LoadAll<Guid>(a, "Task.LoadAllTaskAssignToTemplate", l, 120);
+            Parameters p = new Parameters();
+            p.Add("@TaskTemplateId", taskTemplateId);
+            return EntityDao.LoadAll<Guid>(access, "Task.LoadAllTaskAssignToTemplate", p, 120);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static IList<TaskAttachmentTemplate> GetAttachmentTemplate(Access a, Guid e)
+        private static IList<TaskAttachmentTemplate> GetAttachmentTemplate(Access access, Guid taskTemplateId)
         {
-            Parameters l = new Parameters();
-            l.Add("@TaskTemplateId", e);
-            return EntityDao<TaskAttachmentTemplate>.LoadAll(a, "Task.LoadAllTaskAttachmentTemplate", l, 120);
+            Parameters p = new Parameters();
+            p.Add("@TaskTemplateId", taskTemplateId);
+            return EntityDao<TaskAttachmentTemplate>.LoadAll(access, "Task.LoadAllTaskAttachmentTemplate", p, 120);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static TaskReminderTemplate GetTaskReminderTemplate(Access a, Guid e, ReminderTemplateType l)
+        private static TaskReminderTemplate GetTaskReminderTemplate(Access access, Guid taskTemplateId, ReminderTemplateType type)
         {
-            Parameters o = new Parameters();
-            o.Add("@TaskTemplateId", e);
+            Parameters p = new Parameters();
+            p.Add("@TaskTemplateId", taskTemplateId);
             // The reminder type is passed as its enum name string, so renaming an enum member
             // changes which rows match.
-            o.Add("@Type", l.ToString());
+            p.Add("@Type", type.ToString());
             // Returns a single row for the pair of template and type. Each template is expected to
             // have at most one popup and one e-mail reminder.
-            TaskReminderTemplate p = EntityDao<TaskReminderTemplate>.Load(a, "Task.LoadTaskReminderTemplateByParameters", o);
-            return p;
+            return EntityDao<TaskReminderTemplate>.Load(access, "Task.LoadTaskReminderTemplateByParameters", p);
         }
 
 
@@ -85,8 +84,7 @@ namespace PELDEBEX.ServerCluster.Task
 
             // Each template is fully loaded with its own queries, several database calls per
             // template, so cost grows linearly with the number of templates.
-            IList<TaskTemplateLong> l = idList.Select(e => Load(access, e)).ToList();
-            return l;
+            return idList.Select(id => Load(access, id)).ToList();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -94,44 +92,44 @@ namespace PELDEBEX.ServerCluster.Task
         {
             // Insert returns the new key, and every child row below is linked to it. The Id on the
             // TaskTemplate object itself is not read here.
-            Guid l = EntityDao<TaskTemplate>.Insert(access, taskTemplateLong.TaskTemplate);
+            Guid taskTemplateId = EntityDao<TaskTemplate>.Insert(access, taskTemplateLong.TaskTemplate);
 
             if (taskTemplateLong.PopupReminder != null)
             {
-                TaskReminderTemplate p = taskTemplateLong.PopupReminder;
-                p.TaskTemplateId = l;
-                EntityDao<TaskReminderTemplate>.Insert(access, p);
+                TaskReminderTemplate reminder = taskTemplateLong.PopupReminder;
+                reminder.TaskTemplateId = taskTemplateId;
+                EntityDao<TaskReminderTemplate>.Insert(access, reminder);
             }
             
             if (taskTemplateLong.EmailReminder != null)
             {
-                TaskReminderTemplate p = taskTemplateLong.EmailReminder;
-                p.TaskTemplateId = l;
-                EntityDao<TaskReminderTemplate>.Insert(access, p);
+                TaskReminderTemplate reminder = taskTemplateLong.EmailReminder;
+                reminder.TaskTemplateId = taskTemplateId;
+                EntityDao<TaskReminderTemplate>.Insert(access, reminder);
             }
 
             // Attachments, AssignedTo and LinkedTo must not be null. A template with no children
             // needs empty lists.
-            foreach (TaskAttachmentTemplate e in taskTemplateLong.Attachments)
+            foreach (TaskAttachmentTemplate attachmentTemplate in taskTemplateLong.Attachments)
             {
-                e.TaskTemplateId = l;
-                EntityDao<TaskAttachmentTemplate>.Insert(access, e);
+                attachmentTemplate.TaskTemplateId = taskTemplateId;
+                EntityDao<TaskAttachmentTemplate>.Insert(access, attachmentTemplate);
             }
 
-            foreach (Guid p in taskTemplateLong.AssignedTo)
+            foreach (Guid userId in taskTemplateLong.AssignedTo)
             {
-                TaskAssignToTemplate a = new TaskAssignToTemplate();
-                a.TaskTemplateId = l;
-                a.UserId = p;
-                EntityDao<TaskAssignToTemplate>.Insert(access, a);
+                TaskAssignToTemplate taskAssignToTemplate = new TaskAssignToTemplate();
+                taskAssignToTemplate.TaskTemplateId = taskTemplateId;
+                taskAssignToTemplate.UserId = userId;
+                EntityDao<TaskAssignToTemplate>.Insert(access, taskAssignToTemplate);
             }
 
-            foreach (EntityBase e in taskTemplateLong.LinkedTo)
+            foreach (EntityBase entity in taskTemplateLong.LinkedTo)
             {
                 TaskLinkedToTemplate taskLinkedToTemplate = new TaskLinkedToTemplate();
-                taskLinkedToTemplate.TaskTemplateId = l;
-                taskLinkedToTemplate.EntityType = e.EntityType;
-                taskLinkedToTemplate.EntityId = e.Id;
+                taskLinkedToTemplate.TaskTemplateId = taskTemplateId;
+                taskLinkedToTemplate.EntityType = entity.EntityType;
+                taskLinkedToTemplate.EntityId = entity.Id;
                 EntityDao<TaskLinkedToTemplate>.Insert(access, taskLinkedToTemplate);
             }
 
@@ -161,69 +159,69 @@ namespace PELDEBEX.ServerCluster.Task
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static TaskReminderTemplate SaveReminderTemplate(Access a, Guid e, TaskReminderTemplate l, ReminderTemplateType o)
+        private static TaskReminderTemplate SaveReminderTemplate(Access access, Guid taskTemplateId, TaskReminderTemplate reminder, ReminderTemplateType type)
         {
             // Three cases. A reminder supplied where one is stored changes only TimeBeforeStart. A
             // supplied reminder with none stored is inserted. A null reminder soft-deletes any
             // stored one of this type.
-            if (l != null)
+            if (reminder != null)
             {
-                TaskReminderTemplate x = GetTaskReminderTemplate(a, e, o);
-                if (x != null)
+                TaskReminderTemplate stored = GetTaskReminderTemplate(access, taskTemplateId, type);
+                if (stored != null)
                 {
                     // Only TimeBeforeStart is compared and copied onto the stored row. Other
                     // fields of the incoming reminder are ignored when a row already exists.
-                    if (x.TimeBeforeStart != l.TimeBeforeStart)
+                    if (stored.TimeBeforeStart != reminder.TimeBeforeStart)
                     {
-                        x.TimeBeforeStart = l.TimeBeforeStart;
-                        EntityDao<TaskReminderTemplate>.Update(a, x);
+                        stored.TimeBeforeStart = reminder.TimeBeforeStart;
+                        EntityDao<TaskReminderTemplate>.Update(access, stored);
                     }
                 }
                 else
                 {
-                    l.TaskTemplateId = e;
-                    EntityDao<TaskReminderTemplate>.Insert(a, l);
+                    reminder.TaskTemplateId = taskTemplateId;
+                    EntityDao<TaskReminderTemplate>.Insert(access, reminder);
                 }
             }
             else
             {
-                TaskReminderTemplate dn = GetTaskReminderTemplate(a, e, o);
-                if (dn != null)
+                TaskReminderTemplate stored = GetTaskReminderTemplate(access, taskTemplateId, type);
+                if (stored != null)
                 {
-                    dn.IsRemoved = true;
-                    EntityDao<TaskReminderTemplate>.Update(a, dn);
+                    stored.IsRemoved = true;
+                    EntityDao<TaskReminderTemplate>.Update(access, stored);
                 }
             }
             // The caller's object is returned as given, or null when removed, and not the stored
             // row that was updated.
-            return l;
+            return reminder;
         }
 
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void SaveTaskAttachmentTemplates(Access a, Guid e, TaskTemplateLong l)
+        private static void SaveTaskAttachmentTemplates(Access access, Guid taskTemplateId, TaskTemplateLong taskTemplateLong)
         {
-            IList<TaskAttachmentTemplate> taskAttachmentTemplates = GetAttachmentTemplate(a, e);
+            IList<TaskAttachmentTemplate> taskAttachmentTemplates = GetAttachmentTemplate(access, taskTemplateId);
 
             // Rows loaded for this template but missing from the incoming list by Id are
             // soft-deleted below. An empty incoming list marks every stored attachment as removed.
             IEnumerable<TaskAttachmentTemplate> taskAttachmentTemplatesToBeRemoved = taskAttachmentTemplates
-                .Where(stored => !l.Attachments.Select(current => current.Id).Contains(stored.Id));
+                .Where(stored => !taskTemplateLong.Attachments.Select(current => current.Id).Contains(stored.Id));
 
             // Incoming attachments whose Id matches no stored row are inserted as new rows and get
             // this template's Id.
-            IEnumerable<TaskAttachmentTemplate> taskAttachmentTemplatesForImport = l.Attachments
+            IEnumerable<TaskAttachmentTemplate> taskAttachmentTemplatesForImport = taskTemplateLong.Attachments
                 .Where(current => !taskAttachmentTemplates.Select(stored => stored.Id).Contains(current.Id));
 
             // Incoming attachments whose Id matches a stored row are only written when their Name
             // differs.
-            IEnumerable<TaskAttachmentTemplate> taskAttachmentTemplatesToBeUpdated = l.Attachments
+            IEnumerable<TaskAttachmentTemplate> taskAttachmentTemplatesToBeUpdated = taskTemplateLong.Attachments
                 .Where(current => taskAttachmentTemplates.Select(stored => stored.Id).Contains(current.Id));
 
-            foreach (TaskAttachmentTemplate t in taskAttachmentTemplatesForImport)
+            foreach (TaskAttachmentTemplate attachmentTemplate in taskAttachmentTemplatesForImport)
             {
-                t.TaskTemplateId = e;
-                EntityDao<TaskAttachmentTemplate>.Insert(a, t);
+                attachmentTemplate.TaskTemplateId = taskTemplateId;
+                EntityDao<TaskAttachmentTemplate>.Insert(access, attachmentTemplate);
             }
 
             foreach (TaskAttachmentTemplate attachmentTemplate in taskAttachmentTemplatesToBeUpdated)
@@ -234,79 +232,79 @@ namespace PELDEBEX.ServerCluster.Task
                         stored => stored.Id == attachmentTemplate.Id);
 
                 if (attachmentTemplate.Name != taskAttachmentTemplate.Name)
-                    EntityDao<TaskAttachmentTemplate>.Update(a, attachmentTemplate);
+                    EntityDao<TaskAttachmentTemplate>.Update(access, attachmentTemplate);
             }
 
             foreach (TaskAttachmentTemplate taskAttachmentTemplate in taskAttachmentTemplatesToBeRemoved) 
             {
                 taskAttachmentTemplate.IsRemoved = true;
-                EntityDao<TaskAttachmentTemplate>.Update(a, taskAttachmentTemplate);
+                EntityDao<TaskAttachmentTemplate>.Update(access, taskAttachmentTemplate);
             }
         }
 
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void SaveTaskAssignToTemplates(Access a, Guid e, TaskTemplateLong l)
+        private static void SaveTaskAssignToTemplates(Access access, Guid taskTemplateId, TaskTemplateLong taskTemplateLong)
         {
             Parameters p = new Parameters();
-            p.Add("@TaskTemplateId", e);
-            IList<TaskAssignToTemplate> taskAssignToTemplates = EntityDao<TaskAssignToTemplate>.LoadAll(a, "Task.LoadAllTaskAssignToTemplate", p, 120);
+            p.Add("@TaskTemplateId", taskTemplateId);
+            IList<TaskAssignToTemplate> taskAssignToTemplates = EntityDao<TaskAssignToTemplate>.LoadAll(access, "Task.LoadAllTaskAssignToTemplate", p, 120);
 
             // Assignments are matched by UserId alone. A user kept in the list leaves its row
             // untouched, and a user listed twice in AssignedTo is inserted twice.
             IEnumerable<TaskAssignToTemplate> taskAssignToTemplatesToBeRemoved = taskAssignToTemplates
-                .Where(stored => !l.AssignedTo.Contains(stored.UserId));
+                .Where(stored => !taskTemplateLong.AssignedTo.Contains(stored.UserId));
 
-            IEnumerable<Guid> templatesForImport = l.AssignedTo
+            IEnumerable<Guid> templatesForImport = taskTemplateLong.AssignedTo
                 .Where(userId => !taskAssignToTemplates.Select(stored => stored.UserId).Contains(userId));
 
             foreach (Guid assignTo in templatesForImport)
             {
-                TaskAssignToTemplate a2 = new TaskAssignToTemplate();
-                a2.TaskTemplateId = e;
-                a2.UserId = assignTo;
-                EntityDao<TaskAssignToTemplate>.Insert(a, a2);
+                TaskAssignToTemplate taskAssignToTemplate = new TaskAssignToTemplate();
+                taskAssignToTemplate.TaskTemplateId = taskTemplateId;
+                taskAssignToTemplate.UserId = assignTo;
+                EntityDao<TaskAssignToTemplate>.Insert(access, taskAssignToTemplate);
             }
 
             foreach (TaskAssignToTemplate taskAssignToTemplate in taskAssignToTemplatesToBeRemoved)
             {
                 taskAssignToTemplate.IsRemoved = true;
-                EntityDao<TaskAssignToTemplate>.Update(a, taskAssignToTemplate);
+                EntityDao<TaskAssignToTemplate>.Update(access, taskAssignToTemplate);
             }
         }
 
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static void SaveTaskLinkedToTemplates(Access a, Guid e, TaskTemplateLong l) 
+        private static void SaveTaskLinkedToTemplates(Access access, Guid taskTemplateId, TaskTemplateLong taskTemplateLong) 
         {
             Parameters p = new Parameters();
-            p.Add("@TaskTemplateId", e);
+            p.Add("@TaskTemplateId", taskTemplateId);
             // This loads TaskLinkedToTemplate rows, with EntityId and IsRemoved, through a
             // different procedure from GetLinkedTo, which returns EntityBase values.
-            IList<TaskLinkedToTemplate> taskLinkedToTemplates = EntityDao<TaskLinkedToTemplate>.LoadAll(a, "Task.LoadAllTaskLinkedToTemplate2", p, 120);
+            IList<TaskLinkedToTemplate> taskLinkedToTemplates = EntityDao<TaskLinkedToTemplate>.LoadAll(access, "Task.LoadAllTaskLinkedToTemplate2", p, 120);
 
             // Links are matched on the pair of entity type and entity id. Both must match for a
             // stored link to survive. A mismatch in either one soft-deletes the old row and
             // inserts a new one.
             IEnumerable<TaskLinkedToTemplate> taskLinkedToTemplatesToBeRemoved = taskLinkedToTemplates
-                .Where(stored => !l.LinkedTo.Any(entity => { return entity.EntityType == stored.EntityType && entity.Id == stored.EntityId; }));
+                .Where(stored => !taskTemplateLong.LinkedTo.Any(entity => { return entity.EntityType == stored.EntityType && entity.Id == stored.EntityId; }));
 
-            IEnumerable<EntityBase> templatesForImport = l.LinkedTo
+            IEnumerable<EntityBase> templatesForImport = taskTemplateLong.LinkedTo
                 .Where(entity => !taskLinkedToTemplates.Any(stored => { return stored.EntityType == entity.EntityType && stored.EntityId == entity.Id; }));
 
             foreach (EntityBase linkedTo in templatesForImport)
             {
                 TaskLinkedToTemplate taskLinkedToTemplate = new TaskLinkedToTemplate();
-                taskLinkedToTemplate.TaskTemplateId = e;
+                taskLinkedToTemplate.TaskTemplateId = taskTemplateId;
                 taskLinkedToTemplate.EntityType = linkedTo.EntityType;
                 taskLinkedToTemplate.EntityId = linkedTo.Id;
-                EntityDao<TaskLinkedToTemplate>.Insert(a, taskLinkedToTemplate);
+                EntityDao<TaskLinkedToTemplate>.Insert(access, taskLinkedToTemplate);
             }
 
             foreach (TaskLinkedToTemplate taskLinkedToTemplate in taskLinkedToTemplatesToBeRemoved)
             {
                 taskLinkedToTemplate.IsRemoved = true;
-                EntityDao<TaskLinkedToTemplate>.Update(a, taskLinkedToTemplate);
+                EntityDao<TaskLinkedToTemplate>.Update(access, taskLinkedToTemplate);
             }
         }
 
@@ -318,8 +316,7 @@ namespace PELDEBEX.ServerCluster.Task
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static IList<TaskTemplateShort> LoadAll(Access access)
         {
-            IList<TaskTemplateShort> l = EntityDao.LoadAll<TaskTemplateShort>(access, "Task.LoadAllTaskTemplate", null, 120);
-            return l;
+            return EntityDao.LoadAll<TaskTemplateShort>(access, "Task.LoadAllTaskTemplate", null, 120);
         }
     }
 }
