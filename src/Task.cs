@@ -170,9 +170,9 @@ namespace PELDEBEX.ServerCluster.Task
         {
             Parameters p = new Parameters();
             p.Add("@taskPropertyId", taskPropertyId);
-            int x = EntityDao.Load<int>(access, Queries.Task.NumTasksUsingProperty, p, 30);
+            int count = EntityDao.Load<int>(access, Queries.Task.NumTasksUsingProperty, p, 30);
 
-            return (x > 0);
+            return (count > 0);
         }
 	}
 
